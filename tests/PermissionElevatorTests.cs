@@ -6,13 +6,11 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
 {
     public class PermissionElevatorTests
     {
-        private const string Version15 = "SQL Server 2019 (RTM) - 15.0.2000.5 (X64)";
-
         [Fact]
         public void GrantThenDenyIsSeenByTheCheck()
         {
             string dataSource;
-            using (StandIn.Start(Version15, out dataSource))
+            using (StandIn.Start(StandIn.Version15, out dataSource))
             {
                 int asked = 0;
                 var elevator = new PermissionElevator(dataSource, 3, () => { asked++; return new PasswordResponse(StandIn.SaPassword, false); });
@@ -29,7 +27,7 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
         public void CancelledProviderFailsAtOnce()
         {
             string dataSource;
-            using (StandIn.Start(Version15, out dataSource))
+            using (StandIn.Start(StandIn.Version15, out dataSource))
             {
                 int asked = 0;
                 var elevator = new PermissionElevator(dataSource, 3, () => { asked++; return new PasswordResponse(); });
@@ -43,7 +41,7 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
         public void WrongPasswordIsRetriedUntilTheHandlerOrTheTriesStop()
         {
             string dataSource;
-            using (StandIn.Start(Version15, out dataSource))
+            using (StandIn.Start(StandIn.Version15, out dataSource))
             {
                 int handled = 0;
                 var retrying = new PermissionElevator(dataSource, 3, () => new PasswordResponse("fel", false), e => { handled++; return true; });

@@ -9,6 +9,7 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
     static class StandIn
     {
         public const string SaPassword = "Sa-Losen1";
+        public const string Version15 = "SQL Server 2019 (RTM) - 15.0.2000.5 (X64)";
 
         public static StandInServer Start(string version, out string dataSource)
         {
