@@ -144,7 +144,7 @@ namespace SqlServerStandIn
                                 break;
                             default:
                                 reply.Error(50000, 16, "The SQL Server stand-in does not take TDS messages of type " + type + ".");
-                                reply.Done(0xFD, 0x02, 0, 0);
+                                reply.Done(0xFD, 0, 0, 0);
                                 break;
                         }
                         Send(stream, reply.ToArray(), session.PacketSize);
@@ -230,7 +230,7 @@ namespace SqlServerStandIn
             if (session.Login == null)
             {
                 reply.Error(18456, 14, "Login failed for user '" + user + "'.");
-                reply.Done(0xFD, 0x02, 0, 0);
+                reply.Done(0xFD, 0, 0, 0);
                 return false;
             }
             string database = LoginText(message, 68);
@@ -356,7 +356,7 @@ namespace SqlServerStandIn
                 else
                 {
                     reply.Error(50000, 16, "The SQL Server stand-in does not answer this statement.");
-                    reply.Done(doneToken, 0x02, 0, 0);
+                    reply.Done(doneToken, 0, 0, 0);
                 }
             }
         }
@@ -422,6 +422,7 @@ namespace SqlServerStandIn
         {
             private readonly MemoryStream m_Buffer = new MemoryStream();
             private readonly BinaryWriter m_Writer;
+            private bool m_Failed;
 
             public TokenWriter()
             {
@@ -471,6 +472,7 @@ namespace SqlServerStandIn
 
             public void Error(int number, byte severity, string text)
             {
+                m_Failed = true;
                 Token(0xAA, w =>
                 {
                     w.Write(number);
@@ -519,10 +521,13 @@ namespace SqlServerStandIn
                 m_Writer.Write(status);
             }
 
+            /// <summary>
+            /// DONE, DONEINPROC or DONEPROC; the error flag is set once an error was written.
+            /// </summary>
             public void Done(byte token, ushort status, ushort command, long count)
             {
                 m_Writer.Write(token);
-                m_Writer.Write(status);
+                m_Writer.Write((ushort)(status | (m_Failed ? 0x02 : 0)));
                 m_Writer.Write(command);
                 m_Writer.Write(count);
             }
