@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using RedGate.Shared.SQL.ExecutionBlock;
 using RedGate.Shared.Utils;
@@ -471,7 +472,7 @@ namespace RedGate.SQLCompare.Engine
         /// <summary>
         /// The catalog query Register sends: kind, owner, name and definition of every object.
         /// </summary>
-        public const string CatalogQuery = "select o.type_desc, schema_name(o.schema_id), o.name, object_definition(o.object_id) from sys.objects o where o.is_ms_shipped = 0";
+        private const string CatalogQuery = "select o.type_desc, schema_name(o.schema_id), o.name, object_definition(o.object_id) from sys.objects o where o.is_ms_shipped = 0";
 
         private static readonly Dictionary<string, ObjectType> s_TypesByDescription = new Dictionary<string, ObjectType>
         {
@@ -494,7 +495,7 @@ namespace RedGate.SQLCompare.Engine
 
         public IEnumerable<Table> Tables
         {
-            get { return m_Objects.FindAll(o => o is Table).ConvertAll(o => (Table)o); }
+            get { return m_Objects.OfType<Table>(); }
         }
 
         public IEnumerable<DatabaseObject> StoredProcedures
