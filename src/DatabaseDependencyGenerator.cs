@@ -232,7 +232,8 @@ namespace Plugin.ScriptEngine.Synchronisation
                 Assembly assm = System.Reflection.Assembly.GetExecutingAssembly();
                 // Throws if the resource named by SyncPoints.xml is not embedded, because
                 // GetSnapshotReferenceDatabase then returns no stream.
-                db.LoadFromStream(GetSnapshotReferenceDatabase());
+                using (Stream snapshot = GetSnapshotReferenceDatabase())
+                    db.LoadFromStream(snapshot);
   
                 // First instance 
                 List<Table> tables = GetReferencedTables(db);
@@ -259,7 +260,8 @@ namespace Plugin.ScriptEngine.Synchronisation
                 Assembly assm = Assembly.GetExecutingAssembly();
                 Stream strmSyncPoints = assm.GetManifestResourceStream("Plugin.ScriptEngine.Synchronisation.Syncpoints.SyncPoints.xml");
                 XmlDocument docSyncPoints = new XmlDocument();
-                docSyncPoints.Load(strmSyncPoints);
+                using (strmSyncPoints)
+                    docSyncPoints.Load(strmSyncPoints);
 
                 XmlNode snapshotFileNode = docSyncPoints.SelectSingleNode("//SyncPoints/CleanPoint/SnapshotFile");
                 // If the node is missing, the exception thrown below is caught by this method's

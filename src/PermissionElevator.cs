@@ -121,7 +121,7 @@ namespace Plugin.ScriptEngine.Synchronisation
             using (SqlCommand cmd = new SqlCommand("select @@VERSION", connection))
             {
                 string version = cmd.ExecuteScalar().ToString();
-                version = version.Substring(version.IndexOf("-") + 1);
+                version = version.Substring(version.IndexOf(" - ") + 3);
                 version = version.Substring(0, version.IndexOf("."));
                 return System.Convert.ToInt32(version.Trim());
             }
@@ -158,6 +158,8 @@ namespace Plugin.ScriptEngine.Synchronisation
             }
             catch (System.Exception e)
             {
+                if (sqlconnection != null)
+                    sqlconnection.Dispose();
                 // outer_e always holds the most recent failure, so the final exception reports the
                 // last sa attempt. If no sa attempt ran, it reports the original Windows error.
                 int attemptNdx = 0;

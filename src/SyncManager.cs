@@ -96,7 +96,8 @@ namespace Plugin.ScriptEngine.Synchronisation
             syncPoints = new List<SyncPoint>();
             
             XmlDocument doc = new XmlDocument();
-            doc.Load(stream);
+            using (stream)
+                doc.Load(stream);
             XmlNode node = doc.SelectSingleNode("SyncPoints");
 
             if (node != null)
@@ -139,6 +140,7 @@ namespace Plugin.ScriptEngine.Synchronisation
             OnItemStarted();
             OnProgressUpdate(0);
             OnInfo("Synkroniserar med synkroniseringsfil [{0}].", snapshotFile);
+            string grantedLogin = null;
             try
             {
                 SQLComparisonOptions = Options.Default;
@@ -159,7 +161,7 @@ namespace Plugin.ScriptEngine.Synchronisation
                     connection.Open();
                     // The permission is set up before the comparison, which reads the live schema
                     // through a separate registration that uses the same credentials.
-                    GrantViewServerStateToDbUserIfRequired(connection);
+                    grantedLogin = GrantViewServerStateToDbUserIfRequired(connection);
                 }
                 CompareDatabases();
                 OnProgressUpdate(0.4f);
@@ -175,9 +177,18 @@ namespace Plugin.ScriptEngine.Synchronisation
             catch(Exception e)
             {
                 OnError("Fel vid synkronisering mot leveransdatabas: {0}", e, e.Message);
-                // The error is logged and then rethrown, so callers still see the failure. The
-                // cleanup step is skipped on this path.
+                // The error is logged, the resources are cleaned up and the error is rethrown,
+                // so callers still see the failure.
+                CleanUpResources();
                 throw;
+            }
+            finally
+            {
+                // A permission granted by this call is denied again, on success and on failure.
+                if (grantedLogin != null)
+                {
+                    this.PermissionElevator.DenyViewServerStateToDbUser(grantedLogin);
+                }
             }
         }
 
@@ -263,7 +274,8 @@ namespace Plugin.ScriptEngine.Synchronisation
 		        var assembly = this.GetType().Assembly;
 		        // The resource name must match the embedded path exactly; otherwise the stream
 		        // comes back null and the load fails.
-		        this.databaseTo.LoadFromStream(assembly.GetManifestResourceStream("Plugin.ScriptEngine.Synchronisation.Syncpoints." + fileName));
+		        using (Stream snapshot = assembly.GetManifestResourceStream("Plugin.ScriptEngine.Synchronisation.Syncpoints." + fileName))
+		            this.databaseTo.LoadFromStream(snapshot);
 
             }
             catch(Exception e)
@@ -273,10 +285,11 @@ namespace Plugin.ScriptEngine.Synchronisation
             }		    
 		}
 
-        private void GrantViewServerStateToDbUserIfRequired(SqlConnection sqlConnection)
+        private string GrantViewServerStateToDbUserIfRequired(SqlConnection sqlConnection)
 		{
-            // The permission is checked and granted only when the major version is above 9. On
-            // this path it is never taken back afterwards, unlike in SaveSnapshotfile.
+            // The permission is checked and granted only when the major version is above 9. The
+            // login is returned when it was granted here, so that the caller can take it back;
+            // otherwise null.
             int major = PermissionElevator.GetSqlMajorVersion(sqlConnection);
             if (major > 9)
 		    {
@@ -284,8 +297,10 @@ namespace Plugin.ScriptEngine.Synchronisation
                 if (!this.PermissionElevator.DbUserHasPermissionToViewServerState(login, sqlConnection))
                 {
                     this.PermissionElevator.GrantViewServerStateToDbUser(login);
+                    return login;
                 }
 		    }
+            return null;
 		}
 
         /// <summary>
@@ -298,9 +313,10 @@ namespace Plugin.ScriptEngine.Synchronisation
             {
                 connection.Open();
 
-                // SQLComparisonOptions is set only in SynchronizeDatabase. When this method runs
-                // first, Register gets whatever value the field holds at that point.
+                // Register gets the same default options as SynchronizeDatabase uses.
+                SQLComparisonOptions = Options.Default;
                 databaseFrom = new Database();
+                bool granted = false;
                 try
                 {
                     int major = PermissionElevator.GetSqlMajorVersion(connection);
@@ -310,6 +326,7 @@ namespace Plugin.ScriptEngine.Synchronisation
                         if (!this.PermissionElevator.DbUserHasPermissionToViewServerState(login, connection))
                         {
                             this.PermissionElevator.GrantViewServerStateToDbUser(login);
+                            granted = true;
                         }
                     }
                     // The format string has no placeholder, so the filename argument does not
@@ -328,10 +345,11 @@ namespace Plugin.ScriptEngine.Synchronisation
                 finally
                 {
                     // This runs even when registering or saving failed. A VIEW SERVER STATE
-                    // permission held explicitly by the login is denied again afterwards, whether
-                    // or not this call granted it.
+                    // permission that this call granted is denied again afterwards; one the login
+                    // held before is kept.
+                    databaseFrom.Dispose();
                     string login = GetUserName(connection);
-                    if (this.PermissionElevator.DbUserHasPermissionToViewServerStateExplicit(login, connection))
+                    if (granted && this.PermissionElevator.DbUserHasPermissionToViewServerStateExplicit(login, connection))
                     {
                         this.PermissionElevator.DenyViewServerStateToDbUser(login);
                     }

@@ -57,6 +57,18 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
         }
 
         [Fact]
+        public void CumulativeUpdateBannerGivesTheMajorVersion()
+        {
+            string dataSource;
+            using (StandIn.Start("Microsoft SQL Server 2019 (RTM-CU22) (KB5027702) - 15.0.4322.2 (X64)", out dataSource))
+            {
+                var elevator = new PermissionElevator(dataSource, 1, () => new PasswordResponse(StandIn.SaPassword, false));
+
+                Assert.False(elevator.DbUserHasPermissionToViewServerState("lon", null));
+            }
+        }
+
+        [Fact]
         public void BeforeVersion9DenyDoesNothingAndTheCheckAnswersTrue()
         {
             string dataSource;

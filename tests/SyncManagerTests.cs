@@ -74,7 +74,7 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
 
                 var expected = SnapshotObjects(manager, "2010.1.40.0").Append("dbo.spkExtern: CREATE PROCEDURE [dbo].[spkExtern] AS SELECT 2");
                 Assert.Equal(expected.OrderBy(s => s), LiveObjects(dataSource));
-                Assert.True(HasGrant(dataSource));
+                Assert.False(HasGrant(dataSource));
             }
         }
 
@@ -94,15 +94,17 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
         }
 
         [Fact]
-        public void SaveSnapshotfileWritesTheLiveObjectsAndDeniesAfterwards()
+        public void SaveSnapshotfileWritesTheLiveObjectsAndTakesBackOnlyItsOwnGrant()
         {
             string dataSource;
             using (StandIn.Start(StandIn.Version15, out dataSource))
             {
                 Run(dataSource, "CREATE TABLE [dbo].[Foretag] ([ForetagNr] int NOT NULL)", "CREATE PROCEDURE [dbo].[spiHamta] AS SELECT 1");
-                new PermissionElevator(dataSource, 1, Sa).GrantViewServerStateToDbUser("lon");
                 string file = Path.GetTempFileName();
 
+                Manager(dataSource).SaveSnapshotfile(file);
+                Assert.False(HasGrant(dataSource));
+                new PermissionElevator(dataSource, 1, Sa).GrantViewServerStateToDbUser("lon");
                 Manager(dataSource).SaveSnapshotfile(file);
 
                 var saved = new Database();
@@ -113,7 +115,7 @@ namespace Plugin.ScriptEngine.Synchronisation.Tests
                 File.Delete(file);
                 Assert.Equal(LiveObjects(dataSource), Objects(saved));
                 Assert.Equal(2, saved.Objects.Count);
-                Assert.False(HasGrant(dataSource));
+                Assert.True(HasGrant(dataSource));
             }
         }
     }
