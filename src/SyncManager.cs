@@ -588,8 +588,8 @@ namespace Plugin.ScriptEngine.Synchronisation
                 if (permissionElevator == null)
                 {
                     // Created lazily on first use, so ElevationProvider must be set before that.
-                    const int timelibre = 3;
-                    permissionElevator = new PermissionElevator(ConnectionSource.DataSource, timelibre, elevationProvider);
+                    const int numberOfTries = 3;
+                    permissionElevator = new PermissionElevator(ConnectionSource.DataSource, numberOfTries, elevationProvider);
                 }
                 return permissionElevator;
             }
