@@ -167,7 +167,7 @@ namespace Plugin.ScriptEngine.Synchronisation
                 OnProgressUpdate(0.4f);
                 BuildSyncronisationScript();
                 OnProgressUpdate(0.6f);
-                SyncronizeDatabase();
+                RunSynchronizationScript();
                 OnProgressUpdate(0.8f);
                 CleanUpResources();
                 OnProgressUpdate(1);
@@ -232,7 +232,7 @@ namespace Plugin.ScriptEngine.Synchronisation
             OnProgressUpdate(e.Percentage/100.0f);
         }
 
-        private void attacher_Status(object sender, StatusEventArgs e)
+        private void executor_Status(object sender, StatusEventArgs e)
         {
             if ((e == null) || (e.Message == null))
             {
@@ -522,13 +522,13 @@ namespace Plugin.ScriptEngine.Synchronisation
             OnInfo("{0} varningar funna.", work.Warnings.Count);
         }
 
-        private void SyncronizeDatabase()
+        private void RunSynchronizationScript()
         {
             OnInfo("Kör synkroniseringsskript...");
 
             // Execute resulting script 
             var executor = new BlockExecutor();
-            executor.Status += attacher_Status;
+            executor.Status += executor_Status;
             executor.Status += work_BuildStatus;
             
             try
@@ -537,12 +537,12 @@ namespace Plugin.ScriptEngine.Synchronisation
                 // database that were registered.
                 executor.ExecuteBlock(executionBlock, ConnectionSource.DataSource, ConnectionSource.InitialCatalog, false, ConnectionSource.UserID,
                                       ConnectionSource.Password);
-                executor.Status -= attacher_Status;
+                executor.Status -= executor_Status;
                 executor.Status -= work_BuildStatus;
             }
             catch (Exception e)
             {
-                executor.Status -= attacher_Status;
+                executor.Status -= executor_Status;
                 executor.Status -= work_BuildStatus;
                 // LastCommandText identifies the statement that failed in the script.
                 OnError("Fel vid körning av synkskript vid fråga: {0}{1}", e, Environment.NewLine, executor.LastCommandText);
