@@ -291,7 +291,7 @@ namespace Plugin.ScriptEngine.Synchronisation
             // login is returned when it was granted here, so that the caller can take it back;
             // otherwise null.
             int major = PermissionElevator.GetSqlMajorVersion(sqlConnection);
-            if (major > 9)
+            if (major > PermissionElevator.Sql2005MajorVersion)
 		    {
                 string login = GetUserName(sqlConnection);
                 if (!this.PermissionElevator.DbUserHasPermissionToViewServerState(login, sqlConnection))
@@ -320,7 +320,7 @@ namespace Plugin.ScriptEngine.Synchronisation
                 try
                 {
                     int major = PermissionElevator.GetSqlMajorVersion(connection);
-                    if (major > 9)
+                    if (major > PermissionElevator.Sql2005MajorVersion)
                     {
                         string login = GetUserName(connection);
                         if (!this.PermissionElevator.DbUserHasPermissionToViewServerState(login, connection))
@@ -424,7 +424,6 @@ namespace Plugin.ScriptEngine.Synchronisation
             // difference then matches no name rule.
             SplitDifferenceNames(differenceName, true, out differenceOwner, out stripedDifferenceName);
             
-            bool shouldBeExluded;
             bool knownObjectsCreatedOutsideTheAppSchema =
                 ((stripedDifferenceName.StartsWith("spk", comparison) && differenceDatabaseObjectType == ObjectType.StoredProcedure)
                  || (stripedDifferenceName.StartsWith("fnk", comparison) && differenceDatabaseObjectType == ObjectType.SqlTableValuedFunction));
@@ -462,10 +461,9 @@ namespace Plugin.ScriptEngine.Synchronisation
             {
                 OnWarn("Objektet [" + differenceName + "] är skapat av en tredjepartsleverantör och kan behövas uppdateras för att det inte skall sluta fungera.");
             }
-            shouldBeExluded = isExcludedObject;
             
             // True means the difference stays selected and ends up in the change script.
-            return !shouldBeExluded;
+            return !isExcludedObject;
         }
 
         private void CompareDatabases()
