@@ -229,7 +229,6 @@ namespace Plugin.ScriptEngine.Synchronisation
             {
                 // Load Synchronize reference database
                 Database db = new Database();
-                Assembly assm = System.Reflection.Assembly.GetExecutingAssembly();
                 // Throws if the resource named by SyncPoints.xml is not embedded, because
                 // GetSnapshotReferenceDatabase then returns no stream.
                 using (Stream snapshot = GetSnapshotReferenceDatabase())
