@@ -358,7 +358,7 @@ namespace Plugin.ScriptEngine.Synchronisation
                     Table resultTable = table.Clone();
 
                     // Get still-referenced table definition (for foreign fields)
-                    List<Table> targets = GetReferencedTables(referencedTables, table.TableName);
+                    List<Table> targets = GetTablesReferencing(referencedTables, table.TableName);
                     foreach (Table tbl in targets)
                     {
                         // There should only be a single foreign key, but we're looping with foreach anyway, just to cover even the most odd scenario
@@ -395,7 +395,7 @@ namespace Plugin.ScriptEngine.Synchronisation
         /// <param name="referencedTables">All referenced tables.</param>
         /// <param name="tableName">Name of table to find references to.</param>
         /// <returns>List of tables referencing the supplied table.</returns>
-        private static List<Table> GetReferencedTables(List<Table> referencedTables, string tableName)
+        private static List<Table> GetTablesReferencing(List<Table> referencedTables, string tableName)
         {
             try
             {
