@@ -240,9 +240,9 @@ namespace Plugin.ScriptEngine.Synchronisation
 
             using (SqlConnection connection = DoElevateToAdmin())
             {
-                using (SqlCommand cmdGrant = new SqlCommand(String.Format("DENY VIEW SERVER STATE TO {0}", QuoteName(dbUser)), connection))
+                using (SqlCommand cmdDeny = new SqlCommand(String.Format("DENY VIEW SERVER STATE TO {0}", QuoteName(dbUser)), connection))
                 {
-                    cmdGrant.ExecuteNonQuery();
+                    cmdDeny.ExecuteNonQuery();
                 }
             }
         }
