@@ -316,19 +316,10 @@ namespace Plugin.ScriptEngine.Synchronisation
                 // Register gets the same default options as SynchronizeDatabase uses.
                 SQLComparisonOptions = Options.Default;
                 databaseFrom = new Database();
-                bool granted = false;
+                string grantedLogin = null;
                 try
                 {
-                    int major = PermissionElevator.GetSqlMajorVersion(connection);
-                    if (major > PermissionElevator.Sql2005MajorVersion)
-                    {
-                        string login = GetUserName(connection);
-                        if (!this.PermissionElevator.DbUserHasPermissionToViewServerState(login, connection))
-                        {
-                            this.PermissionElevator.GrantViewServerStateToDbUser(login);
-                            granted = true;
-                        }
-                    }
+                    grantedLogin = GrantViewServerStateToDbUserIfRequired(connection);
                     // The format string has no placeholder, so the filename argument does not
                     // appear in this message.
                     OnInfo("Läser databasinformation...", filename);
@@ -348,10 +339,9 @@ namespace Plugin.ScriptEngine.Synchronisation
                     // permission that this call granted is denied again afterwards; one the login
                     // held before is kept.
                     databaseFrom.Dispose();
-                    string login = GetUserName(connection);
-                    if (granted && this.PermissionElevator.DbUserHasPermissionToViewServerStateExplicit(login, connection))
+                    if (grantedLogin != null && this.PermissionElevator.DbUserHasPermissionToViewServerStateExplicit(grantedLogin, connection))
                     {
-                        this.PermissionElevator.DenyViewServerStateToDbUser(login);
+                        this.PermissionElevator.DenyViewServerStateToDbUser(grantedLogin);
                     }
                 }
             }
